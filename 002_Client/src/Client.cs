@@ -687,7 +687,7 @@ namespace Client
         private int connect_type;
         private string devname = string.Empty;
         private bool otherdev = true;
-        private int port = 0x932;
+        private int port = 0xb22;
         private string path;
 
         public Setting()
