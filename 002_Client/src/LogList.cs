@@ -19,13 +19,13 @@ namespace Client
         private delegate void AppendLogHandler(LogState state, string text);
 
         /// <summary>
-        /// ログを追加する。ワーカースレッドからも呼ばれるので UI スレッドへ回す。
+        /// ログを追加する。ワーカースレッドからも呼ばれるので UI スレッドへ回す (待たない)。
         /// </summary>
         public void AppendLog(LogState state, string text)
         {
             if (base.InvokeRequired)
             {
-                base.Invoke(new AppendLogHandler(this.AppendLog), state, text);
+                base.BeginInvoke(new AppendLogHandler(this.AppendLog), state, text);
                 return;
             }
             base.TopIndex = base.Items.Add(new LogItem(state, text));
