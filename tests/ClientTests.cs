@@ -131,7 +131,7 @@ public class ClientTests : IDisposable
     public void ListensOnTheChosenPortAndLogsAPortInUse()
     {
         Open("Connected (Address : 127.0.0.1 / Port : " + port + ")");
-        TcpListener taken = new TcpListener(IPAddress.Any, FreePort());
+        TcpListener taken = new TcpListener(IPAddress.Loopback, FreePort());
         taken.Start();
         try
         {
