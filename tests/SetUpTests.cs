@@ -183,8 +183,9 @@ public class SetUpTests : IDisposable
     public void FailingFirstInstallRollsBack()
     {
         payload = Path.Combine(Path.GetTempPath(), "wmt-payload-" + Guid.NewGuid().ToString("N")) + "/";
-        Directory.CreateDirectory(payload + "files/ja-JP");
-        foreach (string file in Directory.GetFiles(UI.Dist + "files").Where(f => !f.EndsWith("DriverInstall.exe")))
+        // files/ja-JP がないので GetFiles が例外を投げる
+        Directory.CreateDirectory(payload + "files");
+        foreach (string file in Directory.GetFiles(UI.Dist + "files"))
             File.Copy(file, payload + "files/" + Path.GetFileName(file));
         SetUp.MainForm form = Open(payload);
         InstallAll(form);

@@ -329,19 +329,15 @@ namespace SetUp
                     // the earlier install in place.
                     if (!ins.Installed)
                     {
-                        // Skipped when the payload had no driver tool, so the rest still rolls back.
-                        if (System.IO.File.Exists(folder + INSTALLER_EXE))
-                        {
-                            sw.WriteLine("Uninstall driver");
-                            ProcessStartInfo pr = new ProcessStartInfo();
-                            pr.FileName = folder + INSTALLER_EXE;
-                            pr.Arguments = "c";
-                            pr.UseShellExecute = false;
-                            pr.CreateNoWindow = true;
-                            // Waits for the driver tool before its folder is deleted.
-                            Process proc = Process.Start(pr);
-                            proc.WaitForExit();
-                        }
+                        sw.WriteLine("Uninstall driver");
+                        ProcessStartInfo pr = new ProcessStartInfo();
+                        pr.FileName = folder + INSTALLER_EXE;
+                        pr.Arguments = "c";
+                        pr.UseShellExecute = false;
+                        pr.CreateNoWindow = true;
+                        // Waits for the driver tool before its folder is deleted.
+                        Process proc = Process.Start(pr);
+                        proc.WaitForExit();
                         if (Directory.Exists(folder))
                         {
                             sw.WriteLine("Delete : {0}", folder);
