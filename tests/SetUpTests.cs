@@ -179,21 +179,62 @@ public class SetUpTests : IDisposable
         UI.Run(() => form.Close());
     }
 
-    [Fact]
-    public void FailingFirstInstallRollsBack()
+    /// <summary>dist/files のファイルを写した payload (files/ja-JP はない)</summary>
+    string Payload()
     {
         payload = Path.Combine(Path.GetTempPath(), "wmt-payload-" + Guid.NewGuid().ToString("N")) + "/";
-        // files/ja-JP がないので GetFiles が例外を投げる
         Directory.CreateDirectory(payload + "files");
         foreach (string file in Directory.GetFiles(UI.Dist + "files"))
             File.Copy(file, payload + "files/" + Path.GetFileName(file));
-        SetUp.MainForm form = Open(payload);
-        InstallAll(form);
+        return payload;
+    }
+
+    void AssertRolledBack(SetUp.MainForm form)
+    {
         Assert.False(Directory.Exists(folder));
         Assert.False(new Installer().Installed);
         Assert.Equal(Color.Red, Control<Label>(form, "lblMsg").ForeColor);
         Assert.NotEqual("Please select", Control<Label>(form, "lblMsg").Text);
         Assert.False(Control<Button>(form, "btnUninstall").Enabled);
+    }
+
+    [Fact]
+    public void FailingFirstInstallRollsBack()
+    {
+        // files/ja-JP がないので GetFiles が例外を投げる
+        SetUp.MainForm form = Open(Payload());
+        InstallAll(form);
+        AssertRolledBack(form);
+        UI.Run(() => form.Close());
+
+        // ログを作れない (同じ名前のフォルダがある)
+        string log = Path.Combine(Path.GetTempPath(), "winmulti.log");
+        File.Delete(log);
+        Directory.CreateDirectory(log);
+        try
+        {
+            form = Open(UI.Dist);
+            InstallAll(form);
+            AssertRolledBack(form);
+            UI.Run(() => form.Close());
+            Assert.True(UI.Run(() => form.IsDisposed));
+        }
+        finally
+        {
+            Directory.Delete(log);
+        }
+    }
+
+    [Fact]
+    public void DriverToolWithLongOutputIsReadToTheEnd()
+    {
+        string tool = Payload() + "files/DriverInstall.exe";
+        Directory.CreateDirectory(payload + "files/ja-JP");
+        File.WriteAllText(tool, "#!/bin/sh\nhead -c 200000 /dev/zero | tr '\\0' x\n");
+        System.Diagnostics.Process.Start("chmod", "+x " + tool).WaitForExit();
+        SetUp.MainForm form = Open(payload);
+        Assert.Contains("Installation completed.", Install(form, d => UI.Get<TextBox>(d, "txtFolder").Text = folder));
+        Assert.Contains(new string('x', 200000), File.ReadAllText(Path.Combine(Path.GetTempPath(), "winmulti.log")));
         UI.Run(() => form.Close());
     }
 

@@ -90,12 +90,14 @@ namespace SetUp
         /// <param name="e"></param>
         private void OnClickFolder(object sender, EventArgs e)
         {
-            FolderBrowserDialog fd = new FolderBrowserDialog();
-            fd.SelectedPath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-            fd.ShowNewFolderButton = true;
-            if (fd.ShowDialog() == DialogResult.Cancel)
-                return;
-            folder = fd.SelectedPath;
+            using (FolderBrowserDialog fd = new FolderBrowserDialog())
+            {
+                fd.SelectedPath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+                fd.ShowNewFolderButton = true;
+                if (fd.ShowDialog() == DialogResult.Cancel)
+                    return;
+                folder = fd.SelectedPath;
+            }
             UpdateFolderPath();
         }
         protected override void OnClosing(System.ComponentModel.CancelEventArgs e)

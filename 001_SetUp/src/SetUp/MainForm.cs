@@ -87,16 +87,21 @@ namespace SetUp
                 {
                     foreach (Process proc in procs)
                     {
-                        // Compared case-insensitively because Windows paths are.
-                        if (proc.MainModule.FileName.Equals(client, StringComparison.OrdinalIgnoreCase))
+                        try
                         {
-                            MessageBox.Show(
-                                l.GetString("clientwork", "Client.exe is working. Please exit it."),
-                                l.GetString("notice", "Notice"), 
-                                MessageBoxButtons.OK,
-                                MessageBoxIcon.Warning);
-                            return false;
+                            // Compared case-insensitively because Windows paths are.
+                            if (proc.MainModule.FileName.Equals(client, StringComparison.OrdinalIgnoreCase))
+                            {
+                                MessageBox.Show(
+                                    l.GetString("clientwork", "Client.exe is working. Please exit it."),
+                                    l.GetString("notice", "Notice"), 
+                                    MessageBoxButtons.OK,
+                                    MessageBoxIcon.Warning);
+                                return false;
+                            }
                         }
+                        // 他のユーザーやビット数の違うプロセスはモジュールを読めないので飛ばす
+                        catch (Win32Exception) { }
                     }
                 }
             }
@@ -184,7 +189,8 @@ namespace SetUp
 
             //logを残す
             FileStream fs = null;
-            StreamWriter sw = null;
+            // ログを作れなくても catch のロールバックが書けるように、初めは捨てるだけの Writer
+            StreamWriter sw = StreamWriter.Null;
             try
             {
                 // The log is overwritten on each run, in the temp folder as winmulti.log.
@@ -235,9 +241,10 @@ namespace SetUp
                 pr.CreateNoWindow = true;
                 pr.StandardOutputEncoding = Encoding.UTF8;
                 Process proc = Process.Start(pr);
+                // 出力を読み切ってから終了を待つ (先に待つとパイプが一杯になった子が止まる)
+                sw.Write(proc.StandardOutput.ReadToEnd());
                 //起動の終了を待つ
                 proc.WaitForExit();
-                sw.Write(proc.StandardOutput.ReadToEnd());
                 if (proc.ExitCode != 0)
                 {
                     throw new Exception(l.GetString("drvfail", "Driver installation failed"));
@@ -335,9 +342,13 @@ namespace SetUp
                         pr.Arguments = "c";
                         pr.UseShellExecute = false;
                         pr.CreateNoWindow = true;
-                        // Waits for the driver tool before its folder is deleted.
-                        Process proc = Process.Start(pr);
-                        proc.WaitForExit();
+                        // Waits for the driver tool before its folder is deleted. The tool is run only
+                        // if it was copied before the failure.
+                        if (System.IO.File.Exists(pr.FileName))
+                        {
+                            Process proc = Process.Start(pr);
+                            proc.WaitForExit();
+                        }
                         if (Directory.Exists(folder))
                         {
                             sw.WriteLine("Delete : {0}", folder);
