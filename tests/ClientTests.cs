@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -48,6 +49,12 @@ public class ClientTests : IDisposable
         form = UI.Run(() => { var f = new Client.MainForm(); f.Show(); return f; });
         WaitLog(connected);
     }
+
+    [DllImport("libc")] static extern int unshare(int flags);
+    [DllImport("libc")] static extern int setns(int fd, int type);
+    [DllImport("libc")] static extern int open(string path, int flags);
+    [DllImport("libc")] static extern int close(int fd);
+    const int CLONE_NEWNET = 0x40000000;
 
     void Exit()
     {
@@ -252,6 +259,23 @@ public class ClientTests : IDisposable
         {
             first.Kill();
         }
+    }
+
+    [Fact]
+    public void WithoutANetworkDeviceItListensOverBluetooth()
+    {
+        // IPv4 のインターフェイスが一つもない: UI スレッドだけ空のネットワーク名前空間でフォームを作る
+        form = UI.Run(() =>
+        {
+            int fd = open("/proc/thread-self/ns/net", 0);
+            Assert.Equal(0, unshare(CLONE_NEWNET));
+            try { return new Client.MainForm(); }
+            finally { setns(fd, CLONE_NEWNET); close(fd); }
+        });
+        Assert.Equal(0, Control<ComboBox>("cmbLAN").Items.Count);
+        UI.Run(() => form.Show());
+        WaitLog("Connected (Address : 000000000000)");
+        Assert.False(Control<RadioButton>("rdoLAN").Enabled);
     }
 
     [Fact]

@@ -114,6 +114,7 @@ namespace Client
                 {
                     this.rdoLAN.Enabled = this.pnlLAN.Enabled = false;
                     this.rdoBT.Enabled = true;
+                    this.rdoBT.Checked = true;
                 }
                 else
                 {
@@ -181,18 +182,20 @@ namespace Client
                         }
                     }
                     case 1:
-                        if (this.device != null)
+                        // タイマーや他の接続が this.device を入れ替えても、この接続は読んだ端末を使う
+                        Device device = this.device;
+                        if (device != null)
                         {
-                            this.device.Active = true;
+                            device.Active = true;
                             RemoteAction action = (RemoteAction) reader.ReadByte();
                             switch (action)
                             {
                                 case RemoteAction.SCREEN:
-                                    this.device.CaptureLoop(s, false, this.l);
+                                    device.CaptureLoop(s, false, this.l);
                                     return;
 
                                 case RemoteAction.INPUT:
-                                    this.device.InputLoop(s, this.l);
+                                    device.InputLoop(s, this.l);
                                     return;
 
                                 case RemoteAction.CONNECT:
@@ -202,10 +205,14 @@ namespace Client
                                 default:
                                     return;
                             }
-                            if (this.device != null)
+                            lock (this.lockobj)
                             {
-                                this.device.Dispose();
-                                this.device = null;
+                                // 他の接続が作った新しい端末は切らない
+                                if (this.device == device)
+                                {
+                                    this.device.Dispose();
+                                    this.device = null;
+                                }
                             }
                             this.lstLog.AppendLog(LogState.Info, string.Format(this.l.GetString("log_disconnect", "Device disconnected"), num3));
                         }
@@ -326,15 +333,18 @@ namespace Client
 
         private void OnTimer(object sender, EventArgs e)
         {
-            if ((this.device != null) && !this.device.Active)
+            lock (this.lockobj)
             {
-                this.device.Dispose();
-                this.device = null;
-                this.lstLog.AppendLog(LogState.Warning, this.l.GetString("log_timeout", "Since there was no response for a definite period of time, the device was disconnected."));
-            }
-            else if (this.device != null)
-            {
-                this.device.Active = false;
+                if ((this.device != null) && !this.device.Active)
+                {
+                    this.device.Dispose();
+                    this.device = null;
+                    this.lstLog.AppendLog(LogState.Warning, this.l.GetString("log_timeout", "Since there was no response for a definite period of time, the device was disconnected."));
+                }
+                else if (this.device != null)
+                {
+                    this.device.Active = false;
+                }
             }
         }
 
@@ -345,7 +355,7 @@ namespace Client
             ConData argument = (ConData) e.Argument;
             if (argument.hm == HostMode.LAN)
             {
-                this.ln.Start(argument.nd.address, int.Parse(this.txtPort.Text));
+                this.ln.Start(argument.nd.address, argument.port);
             }
             else
             {
@@ -390,7 +400,7 @@ namespace Client
             }
             BackgroundWorker worker = new BackgroundWorker();
             worker.DoWork += new DoWorkEventHandler(this.OnWorkHostChange);
-            worker.RunWorkerAsync(new ConData { hm = hm, nd = (NetworkDevice) this.cmbLAN.SelectedItem });
+            worker.RunWorkerAsync(new ConData { hm = hm, nd = (NetworkDevice) this.cmbLAN.SelectedItem, port = int.Parse(this.txtPort.Text) });
         }
 
         protected override void Dispose(bool disposing)
@@ -633,6 +643,7 @@ namespace Client
         {
             public HostMode hm;
             public NetworkDevice nd;
+            public int port;
         }
 
         private enum RemoteAction
