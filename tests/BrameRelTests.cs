@@ -58,7 +58,7 @@ public class BrameRelTests
         WithLocale(dir =>
         {
             File.WriteAllText(Path.Combine(dir, "texts.tsv"), "a\tone\\ttwo\\nthree\\\\\\x\n");
-            File.WriteAllText(Path.Combine(dir, "broken.tsv"), "a\tone\nno tab here\n");
+            File.WriteAllText(Path.Combine(dir, "broken.tsv"), "a\tone\na\ttwo\n");
         }, () =>
         {
             Localize l = new Localize("texts");

@@ -100,9 +100,12 @@ namespace BrameRel
                     System.IO.StreamReader sr = new System.IO.StreamReader(fs, System.Text.Encoding.UTF8);
                     while ((str = sr.ReadLine()) != null)
                     {
-                        // Each line must be key, tab, value. A line without a tab or a repeated
-                        // key throws, and the catch below discards the whole table.
+                        // Each line is key, tab, value. A line without a tab, such as a blank line,
+                        // is skipped. A repeated key throws, and the catch below discards the whole
+                        // table.
                         item = str.Split('\t');
+                        if (item.Length < 2)
+                            continue;
                         list.Add(item[0], Escape(item[1]));
                     }
                 }

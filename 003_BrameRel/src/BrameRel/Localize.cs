@@ -115,8 +115,10 @@ namespace BrameRel
 						while ((line = sr.ReadLine()) != null)
 						{
 							var ary = line.Split('\t');
-							// A line without a tab or a repeated key throws. The catch then
-							// discards the whole table, not just that line.
+							// A line without a tab, such as a blank line, is skipped. A repeated key
+							// throws, and the catch then discards the whole table.
+							if (ary.Length < 2)
+								continue;
 							list.Add(ary[0], Escape(ary[1]));
 						}
 					}

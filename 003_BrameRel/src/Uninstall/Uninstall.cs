@@ -68,8 +68,9 @@ namespace Uninstall
 				psi.WindowStyle = ProcessWindowStyle.Hidden;
 				psi.FileName = "cmd";
 				// "cd .." moves the shell out of the folder so its own working directory does not
-				// hold the folder open. It is started without waiting so this process can exit.
-				psi.Arguments = "/C cd .. & rmdir /s /q \"" + baseloc + "\"";
+				// hold the folder open. It is started without waiting so this process can exit, and
+				// "timeout" gives it that time, since the running uninstall.exe cannot be deleted.
+				psi.Arguments = "/C timeout /t 2 /nobreak > nul & cd .. & rmdir /s /q \"" + baseloc + "\"";
 				Process.Start(psi);
 
 				Application.Exit();
