@@ -60,12 +60,12 @@ namespace Client
         public MainForm()
         {
             this.ln = new Listener();
-            this.ln.AppendBluetoothService(new Guid("D6ED8549-67BD-4136-9213-0A8DE9DCB9EA"));
+            this.ln.AppendBluetoothService(this.servicename);
             this.ln.AppendBluetoothService(new Guid("2C8E0AAE-9664-47FE-B76F-093739B5DB30"));
             this.ln.AppendBluetoothService(new Guid("87EB988E-060F-4B16-A345-5344101611E2"));
             this.ln.OnException += new ExceptionHandler(this.OnException);
             this.ln.OnAccessStream += new StreamHandler(this.OnAccessStream);
-            this.ln.OnSucessConnect += new SuccessHandler(this.OnSuccessConnect);
+            this.ln.OnSuccessConnect += new SuccessHandler(this.OnSuccessConnect);
             this.InitializeComponent();
             this.l = new BrameRel.Localize("mainform");
             base.Text = this.l.GetString("title", base.Text);
@@ -79,8 +79,7 @@ namespace Client
             this.chkDisconnect.Text = this.l.GetString("allowother", this.chkDisconnect.Text);
             this.lblConnect.Text = this.l.GetString("connectto", this.lblConnect.Text);
             this.lblPort.Text = this.l.GetString("port", this.lblPort.Text);
-            Assembly executingAssembly = Assembly.GetExecutingAssembly();
-            Version version = executingAssembly.GetName().Version;
+            Version version = Assembly.GetExecutingAssembly().GetName().Version;
             this.lblVer.Text = string.Format(this.lblVer.Text, version.Major + "." + version.Minor);
             this.setting = new Setting();
             this.setting.Load();
@@ -98,17 +97,17 @@ namespace Client
             {
                 this.cmbLAN.Items.Add(device);
             }
-            bool flag = false;
-            foreach (NetworkDevice device2 in this.cmbLAN.Items)
+            bool found = false;
+            foreach (NetworkDevice device in this.cmbLAN.Items)
             {
-                if (device2.name.Equals(this.setting.DeviceName, StringComparison.CurrentCultureIgnoreCase))
+                if (device.name.Equals(this.setting.DeviceName, StringComparison.CurrentCultureIgnoreCase))
                 {
-                    this.cmbLAN.SelectedItem = device2;
-                    flag = true;
+                    this.cmbLAN.SelectedItem = device;
+                    found = true;
                     break;
                 }
             }
-            if (!flag)
+            if (!found)
             {
                 if (this.cmbLAN.Items.Count == 0)
                 {
@@ -137,22 +136,19 @@ namespace Client
             BinaryReader reader = new BinaryReader(s);
             if (Encoding.UTF8.GetString(reader.ReadBytes(3)) == "WCS")
             {
-                int num2 = reader.Read();
-                if (num2 > 0x65)
+                int version = reader.Read();
+                if (version > 101)
                 {
                     this.lstLog.AppendLog(LogState.Warning, this.l.GetString("updateclient", "Please update this client software."));
                 }
-                int num3 = reader.Read();
-                switch (num3)
+                int command = reader.Read();
+                switch (command)
                 {
                     case 0:
-                    {
-                        bool lockTaken = false;
-                        try
+                        lock (this.lockobj)
                         {
-                            System.Threading.Monitor.Enter(this.lockobj, ref lockTaken);
                             int tickCount = Environment.TickCount;
-                            if (tickCount - this.lastaccess >= 0x3e8)
+                            if (tickCount - this.lastaccess >= 1000)
                             {
                                 this.lastaccess = tickCount;
                                 if ((this.device == null) || this.chkDisconnect.Checked)
@@ -171,16 +167,8 @@ namespace Client
                                     this.lstLog.AppendLog(LogState.Info, this.l.GetString("log_fulldevice", "There was a connection exceeding a Maximum Connections of devices."));
                                 }
                             }
-                            break;
                         }
-                        finally
-                        {
-                            if (lockTaken)
-                            {
-                                System.Threading.Monitor.Exit(this.lockobj);
-                            }
-                        }
-                    }
+                        break;
                     case 1:
                         // タイマーや他の接続が this.device を入れ替えても、この接続は読んだ端末を使う
                         Device device = this.device;
@@ -214,7 +202,7 @@ namespace Client
                                     this.device = null;
                                 }
                             }
-                            this.lstLog.AppendLog(LogState.Info, string.Format(this.l.GetString("log_disconnect", "Device disconnected"), num3));
+                            this.lstLog.AppendLog(LogState.Info, string.Format(this.l.GetString("log_disconnect", "Device disconnected"), command));
                         }
                         break;
                 }
@@ -270,10 +258,10 @@ namespace Client
             }
             else
             {
-                int num;
-                if (int.TryParse(this.txtPort.Text, out num))
+                int port;
+                if (int.TryParse(this.txtPort.Text, out port))
                 {
-                    this.setting.Port = num;
+                    this.setting.Port = port;
                 }
                 this.setting.DeviceName = (this.cmbLAN.SelectedItem != null) ? this.cmbLAN.SelectedItem.ToString() : string.Empty;
                 this.setting.ConnectType = this.rdoLAN.Checked ? 0 : 1;
@@ -351,7 +339,7 @@ namespace Client
         private void OnWorkHostChange(object sender, DoWorkEventArgs e)
         {
             this.ln.Stop();
-            this.lstLog.AppendLog(LogState.Info, string.Format(this.l.GetString("log_connect", "Connection start"), new object[0]));
+            this.lstLog.AppendLog(LogState.Info, this.l.GetString("log_connect", "Connection start"));
             ConData argument = (ConData) e.Argument;
             if (argument.hm == HostMode.LAN)
             {
@@ -369,20 +357,20 @@ namespace Client
             this.hc.Disconnect();
         }
 
-        private string ReadStreng(BinaryReader r)
+        private string ReadString(BinaryReader r)
         {
-            ushort num = r.ReadUInt16();
-            if (num == 0)
+            ushort length = r.ReadUInt16();
+            if (length == 0)
             {
                 return string.Empty;
             }
-            return Encoding.UTF8.GetString(r.ReadBytes(num));
+            return Encoding.UTF8.GetString(r.ReadBytes(length));
         }
 
         private void ChangeHost(HostMode hm)
         {
-            int num;
-            if (!int.TryParse(this.txtPort.Text, out num))
+            int port;
+            if (!int.TryParse(this.txtPort.Text, out port))
             {
                 this.txtPort.Text = "2850";
             }
@@ -457,15 +445,15 @@ namespace Client
             this.nicon.DoubleClick += new EventHandler(this.OnDblClickIcon);
             this.cmenuTask.Items.AddRange(new ToolStripItem[] { this.tsSetting, this.tsExit });
             this.cmenuTask.Name = "cmenuTask";
-            this.cmenuTask.Size = new Size(0x75, 0x30);
+            this.cmenuTask.Size = new Size(117, 48);
             this.tsSetting.Checked = true;
             this.tsSetting.CheckState = CheckState.Checked;
             this.tsSetting.Name = "tsSetting";
-            this.tsSetting.Size = new Size(0x74, 0x16);
+            this.tsSetting.Size = new Size(116, 22);
             this.tsSetting.Text = "Setting";
             this.tsSetting.Click += new EventHandler(this.OnClickSetting);
             this.tsExit.Name = "tsExit";
-            this.tsExit.Size = new Size(0x74, 0x16);
+            this.tsExit.Size = new Size(116, 22);
             this.tsExit.Text = "Exit";
             this.tsExit.Click += new EventHandler(this.OnClickExit);
             this.tabData.Appearance = TabAppearance.Buttons;
@@ -479,10 +467,10 @@ namespace Client
             this.tabData.TabIndex = 0;
             this.tpLog.BorderStyle = BorderStyle.FixedSingle;
             this.tpLog.Controls.Add(this.lstLog);
-            this.tpLog.Location = new Point(4, 0x19);
+            this.tpLog.Location = new Point(4, 25);
             this.tpLog.Name = "tpLog";
             this.tpLog.Padding = new System.Windows.Forms.Padding(3);
-            this.tpLog.Size = new Size(0x156, 0xa1);
+            this.tpLog.Size = new Size(342, 161);
             this.tpLog.TabIndex = 0;
             this.tpLog.Text = "Log";
             this.tpLog.UseVisualStyleBackColor = true;
@@ -491,10 +479,10 @@ namespace Client
             this.lstLog.DrawMode = DrawMode.OwnerDrawFixed;
             this.lstLog.FormattingEnabled = true;
             this.lstLog.IntegralHeight = false;
-            this.lstLog.ItemHeight = 0x12;
+            this.lstLog.ItemHeight = 18;
             this.lstLog.Location = new Point(3, 3);
             this.lstLog.Name = "lstLog";
-            this.lstLog.Size = new Size(0x14e, 0x99);
+            this.lstLog.Size = new Size(334, 153);
             this.lstLog.TabIndex = 0;
             this.tpConnect.BorderStyle = BorderStyle.FixedSingle;
             this.tpConnect.Controls.Add(this.pnlLAN);
@@ -502,9 +490,9 @@ namespace Client
             this.tpConnect.Controls.Add(this.panel1);
             this.tpConnect.Controls.Add(this.lblConnect);
             this.tpConnect.Controls.Add(this.btnConnect);
-            this.tpConnect.Location = new Point(4, 0x19);
+            this.tpConnect.Location = new Point(4, 25);
             this.tpConnect.Name = "tpConnect";
-            this.tpConnect.Size = new Size(0x156, 0xa1);
+            this.tpConnect.Size = new Size(342, 161);
             this.tpConnect.TabIndex = 4;
             this.tpConnect.Text = "Connection";
             this.tpConnect.UseVisualStyleBackColor = true;
@@ -515,11 +503,11 @@ namespace Client
             this.pnlLAN.Location = new Point(0, 30);
             this.pnlLAN.Name = "pnlLAN";
             this.pnlLAN.Size = new Size(340, 40);
-            this.pnlLAN.TabIndex = 0x1a;
+            this.pnlLAN.TabIndex = 26;
             this.lblDevice.Location = new Point(10, 0);
             this.lblDevice.Name = "lblDevice";
             this.lblDevice.Size = new Size(90, 20);
-            this.lblDevice.TabIndex = 0x1d;
+            this.lblDevice.TabIndex = 29;
             this.lblDevice.Text = "LAN device";
             this.lblDevice.TextAlign = ContentAlignment.MiddleLeft;
             this.cmbLAN.DropDownStyle = ComboBoxStyle.DropDownList;
@@ -527,19 +515,19 @@ namespace Client
             this.cmbLAN.Location = new Point(100, 0);
             this.cmbLAN.Name = "cmbLAN";
             this.cmbLAN.Size = new Size(230, 20);
-            this.cmbLAN.TabIndex = 0x1c;
+            this.cmbLAN.TabIndex = 28;
             this.lblPort.Location = new Point(10, 20);
             this.lblPort.Name = "lblPort";
             this.lblPort.Size = new Size(90, 20);
-            this.lblPort.TabIndex = 0x1a;
+            this.lblPort.TabIndex = 26;
             this.lblPort.Text = "Port";
             this.lblPort.TextAlign = ContentAlignment.MiddleLeft;
             this.txtPort.Location = new Point(100, 20);
             this.txtPort.Mask = "99999";
             this.txtPort.Name = "txtPort";
             this.txtPort.PromptChar = ' ';
-            this.txtPort.Size = new Size(40, 0x13);
-            this.txtPort.TabIndex = 0x1b;
+            this.txtPort.Size = new Size(40, 19);
+            this.txtPort.TabIndex = 27;
             this.txtPort.Text = " 2850";
             this.txtPort.TextAlign = HorizontalAlignment.Right;
             this.chkDisconnect.CheckAlign = ContentAlignment.MiddleRight;
@@ -556,7 +544,7 @@ namespace Client
             this.panel1.Location = new Point(100, 10);
             this.panel1.Name = "panel1";
             this.panel1.Size = new Size(240, 20);
-            this.panel1.TabIndex = 0x17;
+            this.panel1.TabIndex = 23;
             this.rdoLAN.Checked = true;
             this.rdoLAN.Location = new Point(0, 0);
             this.rdoLAN.Name = "rdoLAN";
@@ -588,9 +576,9 @@ namespace Client
             this.tpInfo.Controls.Add(this.label1);
             this.tpInfo.Controls.Add(this.label2);
             this.tpInfo.Controls.Add(this.lblVer);
-            this.tpInfo.Location = new Point(4, 0x19);
+            this.tpInfo.Location = new Point(4, 25);
             this.tpInfo.Name = "tpInfo";
-            this.tpInfo.Size = new Size(0x156, 0xa1);
+            this.tpInfo.Size = new Size(342, 161);
             this.tpInfo.TabIndex = 2;
             this.tpInfo.Text = "Information";
             this.tpInfo.UseVisualStyleBackColor = true;
@@ -621,7 +609,7 @@ namespace Client
             this.timer.Tick += new EventHandler(this.OnTimer);
             base.AutoScaleDimensions = new SizeF(6F, 12F);
             base.AutoScaleMode = AutoScaleMode.Font;
-            base.ClientSize = new Size(0x169, 210);
+            base.ClientSize = new Size(361, 210);
             base.Controls.Add(this.tabData);
             base.FormBorderStyle = FormBorderStyle.FixedToolWindow;
             base.Name = "MainForm";
@@ -698,7 +686,7 @@ namespace Client
         private int connect_type;
         private string devname = string.Empty;
         private bool otherdev = true;
-        private int port = 0xb22;
+        private int port = 2850;
         private string path;
 
         public Setting()
@@ -719,28 +707,21 @@ namespace Client
                 string str;
                 while ((str = reader.ReadLine()) != null)
                 {
-                    string[] strArray = str.Split(new char[] { ':' });
-                    if (strArray[0] != null)
+                    string[] item = str.Split(':');
+                    switch (item[0])
                     {
-                        if (!(strArray[0] == "connect"))
-                        {
-                            if (strArray[0] == "port")
-                            {
-                                this.port = int.Parse(strArray[1]);
-                            }
-                            else if (strArray[0] == "otherdev")
-                            {
-                                this.otherdev = bool.Parse(strArray[1]);
-                            }
-                            else if (strArray[0] == "devname")
-                            {
-                                this.devname = strArray[1];
-                            }
-                        }
-                        else
-                        {
-                            this.connect_type = int.Parse(strArray[1]);
-                        }
+                        case "connect":
+                            this.connect_type = int.Parse(item[1]);
+                            break;
+                        case "port":
+                            this.port = int.Parse(item[1]);
+                            break;
+                        case "otherdev":
+                            this.otherdev = bool.Parse(item[1]);
+                            break;
+                        case "devname":
+                            this.devname = item[1];
+                            break;
                     }
                 }
             }

@@ -26,7 +26,7 @@ namespace Client
 
         public event ExceptionHandler OnException;
         public event StreamHandler OnAccessStream;
-        public event SuccessHandler OnSucessConnect;
+        public event SuccessHandler OnSuccessConnect;
 
         public bool IsConnect { get; private set; }
         public HostMode HostMode { get; private set; }
@@ -62,8 +62,8 @@ namespace Client
                 this.IsConnect = true;
             }
             this.StartThread(this.AcceptLoop, listener);
-            if (this.OnSucessConnect != null)
-                this.OnSucessConnect(this);
+            if (this.OnSuccessConnect != null)
+                this.OnSuccessConnect(this);
         }
 
         /// <summary>
@@ -99,8 +99,8 @@ namespace Client
             }
             foreach (BluetoothListener listener in list)
                 this.StartThread(this.BluetoothAcceptLoop, listener);
-            if (this.OnSucessConnect != null)
-                this.OnSucessConnect(this);
+            if (this.OnSuccessConnect != null)
+                this.OnSuccessConnect(this);
         }
 
         /// <summary>
