@@ -82,7 +82,7 @@ namespace BrameRel
         {
             SetInstallString(DisplayName, name);
         }
-        public string GetInstallString()
+        public string GetDisplayName()
         {
             return GetInstallString(DisplayName);
         }

@@ -105,9 +105,8 @@ namespace BrameRel
 		/// 表示するタイトルを得る
 		/// </summary>
 		/// <returns>タイトル</returns>
-		public string GetInstallString()
+		public string GetDisplayName()
 		{
-			// Despite its name, this parameterless overload returns the DisplayName value.
 			return GetInstallString(DisplayName);
 		}
 		/// <summary>
