@@ -19,7 +19,6 @@ namespace SetUp
     public class MainForm : Form
     {
         private static readonly string CLIENT_EXE = "Client.exe";
-        private static readonly string INSTALLER_EXE = "DriverInstall.exe";
         /// <summary>
         /// Ends with a separator so that "files" can be appended directly.
         /// </summary>
@@ -82,7 +81,7 @@ namespace SetUp
             Process[] procs = Process.GetProcessesByName("Client");
             if (procs.Length > 0)
             {
-                string client = ins.GetInstallLocation() + @"client.exe";
+                string client = ins.GetInstallLocation() + CLIENT_EXE;
                 if (client != null)
                 {
                     foreach (Process proc in procs)
@@ -211,8 +210,8 @@ namespace SetUp
                 }
                 // Only the listed subfolders are copied. Each must exist under "files", or
                 // GetFiles throws and the rollback runs.
-                string[] foldrs = new string[]{ "ja-JP" };
-                foreach (string fld in foldrs)
+                string[] folders = new string[]{ "ja-JP" };
+                foreach (string fld in folders)
                 {
                     Directory.CreateDirectory(folder + fld);
                     files = Directory.GetFiles(exefolder + @"files\" + fld);
@@ -220,9 +219,9 @@ namespace SetUp
                     {
                         string fn = Path.GetFileName(path);
                         SetMessage(string.Format(l.GetString("copying", "Copying {0}"), fn));
-                        string noloc = folder + fld + Path.DirectorySeparatorChar + fn;
-                        sw.WriteLine("Copy {0} to {1}", path, noloc);
-                        System.IO.File.Copy(path, noloc, true);
+                        string dest = folder + fld + Path.DirectorySeparatorChar + fn;
+                        sw.WriteLine("Copy {0} to {1}", path, dest);
+                        System.IO.File.Copy(path, dest, true);
                     }
                 }
                 
@@ -232,9 +231,9 @@ namespace SetUp
                 // exit code aborts the whole install.
                 string arg = ins.Installed ? "r" : "i";
                 sw.WriteLine("Driver install with : {0} {1}",
-                    folder + INSTALLER_EXE, arg);
+                    folder + Installer.INSTALLER_EXE, arg);
                 ProcessStartInfo pr = new ProcessStartInfo();
-                pr.FileName = folder + INSTALLER_EXE;
+                pr.FileName = folder + Installer.INSTALLER_EXE;
                 pr.Arguments = arg;
                 pr.RedirectStandardOutput = true;
                 pr.UseShellExecute = false;
@@ -338,7 +337,7 @@ namespace SetUp
                     {
                         sw.WriteLine("Uninstall driver");
                         ProcessStartInfo pr = new ProcessStartInfo();
-                        pr.FileName = folder + INSTALLER_EXE;
+                        pr.FileName = folder + Installer.INSTALLER_EXE;
                         pr.Arguments = "c";
                         pr.UseShellExecute = false;
                         pr.CreateNoWindow = true;
